@@ -259,7 +259,7 @@ namespace velvavo
 
                     var ziphelper = new ICSharpCode.SharpZipLib.Zip.FastZip();
                     ziphelper.CreateEmptyDirectories = true;
-                    ziphelper.CreateZip(fs, m_localDirectory, true, "", "", new System.Collections.Hashtable());
+                    ziphelper.CreateZip(fs, m_localDirectory, true, "", "");
 
                     fs.Close();
                 }
