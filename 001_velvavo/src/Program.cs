@@ -490,6 +490,8 @@ namespace velvavo
                 m_startEditor = String.Compare(dict["starteditor"], "true", true) == 0;
                 m_isPackage = String.Compare(dict["ispackage"], "true", true) == 0;
                 m_isLocal = String.Compare(dict["islocal"], "true", true) == 0;
+                m_localFile = (dict.ContainsKey("localfile") ? dict["localfile"] : null);
+                m_localDirectory = (dict.ContainsKey("localdirectory") ? dict["localdirectory"] : null);
             }
             catch
             {
@@ -598,7 +600,7 @@ namespace velvavo
 
         private static bool IsInsideDirectory(string directory, string relativePath)
         {
-            var basedir = System.IO.Path.GetFullPath(directory).TrimEnd('\\', '/') + "\\";
+            var basedir = System.IO.Path.GetFullPath(directory).TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
             var fullpath = System.IO.Path.GetFullPath(System.IO.Path.Combine(directory, relativePath));
             return fullpath.StartsWith(basedir, StringComparison.OrdinalIgnoreCase);
         }
@@ -660,7 +662,7 @@ namespace velvavo
                 {
                     // start "openwith" dialog
                     string argument = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "shell32.dll");
-                    argument += ",OpenAs_RunDLL " + filename + " ";
+                    argument += ",OpenAs_RunDLL " + fi.FullName + " ";
                     System.Diagnostics.Process.Start("rundll32.exe", argument);
                 }
                 catch (Exception) { }
