@@ -34,17 +34,18 @@ class Handler(BaseHTTPRequestHandler):
         fields, files = [], {}
         for part in data.split(b'\r\n--' + boundary)[1:-1]:
             head, _, value = part[2:].partition(b'\r\n\r\n')
+            name = re.search(rb'name="([^"]*)"', head).group(1).decode()
             filename = re.search(rb'filename="([^"]*)"', head)
             if filename:
-                files[os.path.basename(filename.group(1).decode())] = value
+                files[os.path.basename(filename.group(1).decode())] = (name, value)
             else:
-                fields.append(re.search(rb'name="([^"]*)"', head).group(1).decode() + '=' + value.decode())
-        for filename, value in files.items():
+                fields.append(name + '=' + value.decode())
+        for filename, (name, value) in files.items():
             with open(os.path.join(folder, filename), 'wb') as f:
                 f.write(value)
             with open(os.path.join(folder, filename + '.fields'), 'w') as f:
                 f.write(''.join(field + '\n' for field in fields))
-        stored = ', '.join('%s (%d bytes)' % (name, len(value)) for name, value in files.items())
+        stored = ', '.join('%s as %s (%d bytes)' % (name, filename, len(value)) for filename, (name, value) in files.items())
         self.answer(200, ('stored %s; fields %s' % (stored, ', '.join(fields))).encode())
 
 
