@@ -110,19 +110,18 @@ namespace velvavo
         }
         public static void UpdateFileInfo(string fileid, string clientid)
         {
-            string username = System.Environment.UserDomainName ?? "";
-            string domain = System.Environment.UserName;
+            string domain = System.Environment.UserDomainName ?? "";
+            string username = System.Environment.UserName;
 
             var requestUri = "https://helper.example:54036/updatefileinfo?fileid=" + fileid + "&done=null&id=0&clientid=" + clientid;
-            requestUri += "&username=" + System.Net.WebUtility.HtmlEncode(domain);
-            requestUri += "&domain=" + System.Net.WebUtility.HtmlEncode(username);
+            requestUri += "&username=" + System.Net.WebUtility.HtmlEncode(username);
+            requestUri += "&domain=" + System.Net.WebUtility.HtmlEncode(domain);
 
             var wc = new System.Net.WebClient();
             try {
-                var result = wc.DownloadString(requestUri);
+                wc.DownloadString(requestUri);
             }
             catch { }
-            return;
         }
     }
 
