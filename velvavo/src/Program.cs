@@ -576,10 +576,10 @@ namespace velvavo
                 {
                     bool safe = true;
                     var fi = new System.IO.FileInfo(m_localFile);
-                    string mimetype = fi.Extension.ToLower();
+                    string extension = fi.Extension.ToLower();
                     for (int i = 0; i < unsafeext.Length; i++)
                     {
-                        if (mimetype == unsafeext[i])
+                        if (extension == unsafeext[i])
                         {
                             safe = false;
                             break;
@@ -720,10 +720,10 @@ namespace velvavo
             System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls12;
             if (args.Count() > 0)
             {
-                var start1 = "telmetro:";
-                if (args[0].StartsWith(start1))
+                var scheme = "telmetro:";
+                if (args[0].StartsWith(scheme))
                 {
-                    var dict = Helpers.getParamsFromPairs(args[0].Substring(start1.Length).Split(new[] { "&" }, StringSplitOptions.RemoveEmptyEntries));
+                    var dict = Helpers.getParamsFromPairs(args[0].Substring(scheme.Length).Split(new[] { "&" }, StringSplitOptions.RemoveEmptyEntries));
                     string clientid;
                     if (!dict.TryGetValue("clientid", out clientid))
                         return;
