@@ -773,17 +773,17 @@ namespace velvavo
 
         private static void Run(string filename)
         {
-            global::velvavo.Downloader.StartProcess(filename);
+            Downloader.StartProcess(filename);
         }
 
         private static void DownloadFile(string clientid, string fileid)
         {
-            var d = new Downloader(clientid, fileid);
+            new Downloader(clientid, fileid);
         }
 
         private static void UploadFile(string clientid, string fileid)
         {
-            var u = new Uploader(clientid, fileid);
+            new Uploader(clientid, fileid);
         }
     }
 }
