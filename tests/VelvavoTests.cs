@@ -88,6 +88,14 @@ namespace Tests
             Assert.Equal("sub/index.htm", File.ReadAllText(Path.Combine(folder, "sub", "index.htm")));
             Assert.False(File.Exists(Path.Combine(folder, "local.zip")));
             Assert.Equal("200", h.Get("getfileinfo?clientid=p&fileid=local")["statuscode"]);
+
+            // Without a localfile from the page the zip waits in the downloads folder.
+            var folder2 = Directory.CreateDirectory(Path.Combine(h.Work, "page2")).FullName;
+            h.Get("setfileinfo?clientid=p&fileid=local2&url=" + Uri.EscapeDataString(h.DocsUrl + "local.zip") + "&localname=local.zip&editname=sub/index.htm"
+                + "&starteditor=false&ispackage=true&islocal=true&localdirectory=" + Uri.EscapeDataString(folder2));
+            h.Run("velvavo.exe", "download p local2");
+            Assert.Equal("sub/index.htm", File.ReadAllText(Path.Combine(folder2, "sub", "index.htm")));
+            Assert.Equal("200", h.Get("getfileinfo?clientid=p&fileid=local2")["statuscode"]);
         }
 
         [Fact]

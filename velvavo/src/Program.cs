@@ -682,9 +682,15 @@ namespace velvavo
             }
             else if (!m_isPackage || !m_isLocal)
             {
-                // ask where to save
-                return ShowDownloadSaveAs();
+                // ask where to save; a package is extracted into a new folder beside it
+                if (!ShowDownloadSaveAs())
+                    return false;
+                if (m_isPackage && m_localDirectory == null)
+                    m_localDirectory = Helpers.GetSubDir(System.IO.Path.GetDirectoryName(m_localFile), System.IO.Path.GetFileName(m_localFile));
             }
+            else if (m_localFile == null)
+                // a local package's zip waits in the downloads folder
+                m_localFile = Helpers.GetTempFile(Helpers.GetBriviRelDownloadsDir(), System.IO.Path.GetFileName(m_localname));
             return true;
         }
 
