@@ -522,9 +522,9 @@ namespace velvavo
                     if (!FireOnDownloadProgress(currentsize, contentlength))
                         return;
                     using (System.IO.Stream s = response.GetResponseStream())
+                    using (var file = new System.IO.FileStream(m_localFile, System.IO.FileMode.Create))
                     {
                         var buffer = new byte[8192];
-                        var file = new System.IO.FileStream(m_localFile, System.IO.FileMode.Create);
                         int read = 0;
                         while ((read = s.Read(buffer, 0, buffer.Length)) != 0)
                         {
@@ -533,7 +533,6 @@ namespace velvavo
                             if (!FireOnDownloadProgress(currentsize, contentlength))
                                 return;
                         }
-                        file.Close();
                     }
                     if (m_isPackage)
                     {
