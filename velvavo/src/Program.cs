@@ -309,6 +309,7 @@ namespace velvavo
 
                 statuscode = (int)resp.StatusCode;
                 statusstring = resp.StatusDescription;
+                resp.Close();
             }
             catch (Exception e)
             {
