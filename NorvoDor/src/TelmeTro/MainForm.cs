@@ -149,12 +149,12 @@ namespace TelmeTro
             {
                 try
                 {
-                    // OverwritePrompt has already asked the user, so overwrite is true. A failed
-                    // copy is dropped without telling the user.
+                    // OverwritePrompt has already asked the user, so overwrite is true.
                     System.IO.File.Copy(file.localFile, saveFile.FileName, true);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    MessageBox.Show("Failed to save the file: " + ex.Message);
                 }
             }
             m_listener.WaitingForUserInput = false;
